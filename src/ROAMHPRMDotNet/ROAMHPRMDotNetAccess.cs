@@ -41,16 +41,16 @@ namespace ROAMHPRMDotNet
 
             if (_searchResults == null || startPosition == 1 || _currentContainerQuery != containerQuery)
             {
-                var myColomboSearch = new TrimMainObjectSearch(_db, BaseObjectTypes.Record);
-                myColomboSearch.SetSearchString(containerQuery);
-                myColomboSearch.SetSortString("updated-"); // 'Updated' in HPRM = 'LastUpdatedOn' in Meridio
+                var recordSearch = new TrimMainObjectSearch(_db, BaseObjectTypes.Record);
+                recordSearch.SetSearchString(containerQuery);
+                recordSearch.SetSortString("updated-"); // 'Updated' in HPRM = 'LastUpdatedOn' in Meridio
                 if (startPosition > 1)
                 {
-                    myColomboSearch.SkipCount = startPosition - 1; // Start positions are 1, 2, 3, SkipCount is 0 based
+                    recordSearch.SkipCount = startPosition - 1; // Start positions are 1, 2, 3, SkipCount is 0 based
                 }
                 // Cache the search and position in the search so that next and subsequent batches
                 // can be retrieved relatively quickly
-                _searchResults = myColomboSearch.GetEnumerator();
+                _searchResults = recordSearch.GetEnumerator();
             }
 
             _currentContainerQuery = containerQuery;
