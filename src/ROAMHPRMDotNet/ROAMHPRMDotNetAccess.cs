@@ -117,8 +117,7 @@ namespace ROAMHPRMDotNet
         {
             var resultObj = new JObject();
 
-            var hpUri = record.Uri;
-            JProperty uri = new JProperty("Uri", hpUri.Value);
+            JProperty uri = new JProperty("Uri", record.Uri.Value);
             resultObj.Add(uri);
 
             // Add title
@@ -301,11 +300,10 @@ namespace ROAMHPRMDotNet
                 var commandIds = _commandIds.Split(',');
 
                 var enabledCommandIds = new JArray();
-                foreach (string c in commandIds)
+                foreach (string commandIdStr in commandIds)
                 {
                     try
                     {
-                        var commandIdStr = c;
                         var commandId = (CommandIds)Enum.Parse(typeof(CommandIds), commandIdStr, true);
                         var commandDef = new CommandDef(commandId, db);
                         if (commandDef.IsEnabled(record))
