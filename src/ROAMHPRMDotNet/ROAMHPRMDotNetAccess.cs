@@ -400,9 +400,9 @@ namespace ROAMHPRMDotNet
             {
                 var jsonObj = new JObject();
                 jsonObj["TrimType"] = "Location";
-                JObject fieldName = new JObject();
-                fieldName["Value"] = value.FormattedName;
-                jsonObj["LocationFormattedName"] = fieldName;
+                JObject jsonName = new JObject();
+                jsonName["Value"] = value.FormattedName;
+                jsonObj["LocationFormattedName"] = jsonName;
                 jsonObj["Uri"] = value.Uri.Value;
                 JProperty valueProperty = new JProperty(propertyName, jsonObj);
                 resultObj.Add(valueProperty);
@@ -455,11 +455,11 @@ namespace ROAMHPRMDotNet
             else if (ufv.IsDate())
             {
                 userField["__type"] = "HP.HPTRIM.ServiceModel.TrimDateTime, HP.HPTRIM.ServiceAPI.Model";
-                var jsonValue = ufv.AsDate();
-                userField["IsClear"] = jsonValue.IsClear;
-                userField["IsTimeClear"] = jsonValue.IsTimeClear;
-                var dt = jsonValue.ToDateTime();
-                if (jsonValue.IsClear == false)
+                var dateValue = ufv.AsDate();
+                userField["IsClear"] = dateValue.IsClear;
+                userField["IsTimeClear"] = dateValue.IsTimeClear;
+                var dt = dateValue.ToDateTime();
+                if (dateValue.IsClear == false)
                 {
                     // ISO Date
                     // 2017-02-02T11:09:03.2931808Z (string)"2018-04-11T16:38:00.0000000" "yyyy-MM-ddTHH:mm:ss.sssssssZ"
